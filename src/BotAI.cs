@@ -164,7 +164,7 @@ public class BotAI : MonoBehaviour
         var randomPosX = UnityEngine.Random.Range(0, GroundMeshLogic.instance.groundMeshCells.Length);
         // The row is picked after the column, since inner arrays may differ in length.
         var randomPosY = UnityEngine.Random.Range(0, GroundMeshLogic.instance.groundMeshCells[randomPosX].Length);
-        while (GroundMeshLogic.instance.groundMeshCells[randomPosX][randomPosY] == null || GroundMeshLogic.instance.groundMeshCells[randomPosX][randomPosY].navState != GroundMeshLogic.CellState.Empty)
+        while (GroundMeshLogic.instance.groundMeshCells[randomPosX][randomPosY] == null || GroundMeshLogic.instance.groundMeshCells[randomPosX][randomPosY].navState != GroundMeshLogic.CellState.Free)
         {
             iterations--;
             if (iterations > 0)

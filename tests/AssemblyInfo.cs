@@ -1,0 +1,2 @@
+// The scene, the clock and the singletons are global, so the tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
