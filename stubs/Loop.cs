@@ -24,7 +24,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (GameObject gameObject in objects) { MarkDestroyed(gameObject); }
+            foreach (GameObject gameObject in objects.ToArray()) { MarkDestroyed(gameObject); }
             objects.Clear();
             pendingDestroys.Clear();
             routines.Clear();
