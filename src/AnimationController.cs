@@ -13,8 +13,7 @@ public class AnimationController : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
-        // Only the first pressed key in W, S, A, D order is checked, so holding W with S still
-        // walks, while S alone stops the walk animation.
+        // Only the first pressed key in W, S, A, D order is checked; each of them walks.
         if (UnityEngine.InputSystem.Keyboard.current.wKey.IsPressed())
         {
             anim.SetBool("isWalking", true);
@@ -22,7 +21,7 @@ public class AnimationController : MonoBehaviour
         else if (UnityEngine.InputSystem.Keyboard.current.sKey.IsPressed())
         {
 
-            anim.SetBool("isWalking", false);
+            anim.SetBool("isWalking", true);
         }
         else if (UnityEngine.InputSystem.Keyboard.current.aKey.IsPressed())
         {

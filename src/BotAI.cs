@@ -134,10 +134,10 @@ public class BotAI : MonoBehaviour
             playerActions.OnMoveBot(Vector2.zero);
         }
 
-        // Inspector toggle: forces a fresh random path once, turns the AI on and clears itself.
+        // Inspector toggle: sends the bot to debugTarget once, turns the AI on and clears itself.
         if (debugMoveToTarget == true)
         {
-            TrySetNewPath();
+            if (FindPath(new NodeInfo(debugTarget))) { timeSinceLastPathProgress = 0; }
             executeAI = true;
             debugMoveToTarget = false;
         }
@@ -247,15 +247,13 @@ public class BotAI : MonoBehaviour
             List<NodeInfo> adjacentNodes = new List<NodeInfo>();
             for (int xPos = currentNode.position.x - 1; xPos <= currentNode.position.x + 1; xPos++)
             {
-                // Index 0 is skipped on both axes, so cells in the first column and row are never
-                // stepped onto.
-                if (xPos > 0 && xPos < GroundMeshLogic.instance.groundMeshCells.Length)
+                if (xPos >= 0 && xPos < GroundMeshLogic.instance.groundMeshCells.Length)
                 {
                     for (int yPos = currentNode.position.y - 1; yPos <= currentNode.position.y + 1; yPos++)
                     {
                         // Cells marked Full and null cells are never entered, while Reserved cells
                         // stay walkable at a higher cost.
-                        if (yPos > 0 && yPos < GroundMeshLogic.instance.groundMeshCells[xPos].Length && GroundMeshLogic.instance.groundMeshCells[xPos][yPos] != null && GroundMeshLogic.instance.groundMeshCells[xPos][yPos].navState != GroundMeshLogic.CellState.Full)
+                        if (yPos >= 0 && yPos < GroundMeshLogic.instance.groundMeshCells[xPos].Length && GroundMeshLogic.instance.groundMeshCells[xPos][yPos] != null && GroundMeshLogic.instance.groundMeshCells[xPos][yPos].navState != GroundMeshLogic.CellState.Full)
                         {
                             //Shouldn't add currentNode, only adjacent nodes
                             if (xPos != currentNode.position.x || yPos != currentNode.position.y)

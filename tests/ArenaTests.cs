@@ -90,6 +90,20 @@ public class ArenaTests
     }
 
     [Fact]
+    public void TheDebugToggleSendsABotToItsDebugTargetEvenInTheFirstColumnAndRow()
+    {
+        ArenaScene scene = Play.Round(Play.Medium);
+        EngineLoop.Run(2.1f);
+        PlayerActions bot = scene.Player(1);
+        foreach (Vector2Int target in new[] { new Vector2Int(0, 16), new Vector2Int(16, 0) })
+        {
+            ArenaScene.Set(bot.GetComponent<BotAI>(), "debugTarget", target, "debugMoveToTarget", true);
+            Play.RunUntil(() => bot.groundMeshPosition == target, 10f);
+            Assert.False(Play.Get<bool>(bot.GetComponent<BotAI>(), "debugMoveToTarget"));
+        }
+    }
+
+    [Fact]
     public void TheGridHoldsTheCellsInsideTheCircleAndRatesHowCrowdedEachIs()
     {
         ArenaScene scene = Play.Lobby(1);

@@ -8,7 +8,7 @@ public class KeyboardFigureTests
     public void HoldingAMovementKeyWalksTheFigureAndNoKeyStopsIt()
     {
         ArenaScene scene = Play.Lobby(0);
-        foreach (KeyControl key in new[] { Keyboard.current.wKey, Keyboard.current.aKey, Keyboard.current.dKey })
+        foreach (KeyControl key in new[] { Keyboard.current.wKey, Keyboard.current.aKey, Keyboard.current.sKey, Keyboard.current.dKey })
         {
             key.isPressed = true;
             EngineLoop.Step();
