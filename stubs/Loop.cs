@@ -49,11 +49,7 @@ namespace UnityEngine
         public static void Step()
         {
             Load();
-            var behaviours = new List<MonoBehaviour>();
-            foreach (GameObject gameObject in objects.ToArray())
-            {
-                if (InLoop(gameObject)) { foreach (Component c in gameObject.components) { if (c is MonoBehaviour b) { behaviours.Add(b); } } }
-            }
+            var behaviours = new List<MonoBehaviour>(Live<MonoBehaviour>());
             foreach (MonoBehaviour behaviour in behaviours)
             {
                 if (!behaviour.started && behaviour.awoken && Runs(behaviour)) { behaviour.started = true; Call(behaviour, "Start", null); }
