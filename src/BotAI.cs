@@ -289,10 +289,13 @@ public class BotAI : MonoBehaviour
                         //Add this node to the open list to be checked later
                         openNodes.Add(nodeInfo);
                     }
-                    else if (newMovementCost < nodeInfo.movementScore)
+                    else if (newMovementCost < openNodes[openNodes.IndexOf(nodeInfo)].movementScore)
                     {
-                        nodeInfo.movementScore = newMovementCost;
-                        nodeInfo.parentNode = currentNode;
+                        // The node stored in the open list takes the cheaper route, not this new
+                        // copy of its cell.
+                        NodeInfo openNode = openNodes[openNodes.IndexOf(nodeInfo)];
+                        openNode.movementScore = newMovementCost;
+                        openNode.parentNode = currentNode;
                     }
                 }
             }

@@ -235,8 +235,9 @@ public class GameProgression : MonoBehaviour
                 if (edgeBalloons.Count > 0)
                 {
                     // Removals run as coroutines so objects disappear one after another, spaced by
-                    // objectSpawnDestroyInterval.
-                    currentStateCoroutines.Add(StartCoroutine(RemoveEdgeRing()));
+                    // objectSpawnDestroyInterval. The ring's takes longest and is not a state
+                    // coroutine, so a round started meanwhile does not stop it.
+                    StartCoroutine(RemoveEdgeRing());
                 }
                 if (items.Count > 0)
                 {
@@ -684,8 +685,8 @@ public class GameProgression : MonoBehaviour
                             for (int j = 0; j < spikeBallCellWidth; j++)
                             {
                                 // A block is accepted only if every one of its cells exists in the
-                                // grid.
-                                if (cellGroundMeshSection[x + i, z + j] != null)
+                                // grid and holds no other object.
+                                if (cellGroundMeshSection[x + i, z + j] != null && cellGroundMeshSection[x + i, z + j].containedObject == null)
                                 {
                                     currentCellSection.Add(cellGroundMeshSection[x + i, z + j]);
                                 }
@@ -877,14 +878,17 @@ public class GameProgression : MonoBehaviour
     /// <summary>
     /// Balloons whose model is active are destroyed with the third argument true and can play a
     /// sound. Popped balloons are destroyed with all arguments false. The sound interval is based
-    /// on the count of balloons not in the popped list.
+    /// on the count of balloons not in the popped list. Each balloon leaves the list as it goes, so
+    /// a ring built meanwhile stays in it.
     /// </summary>
     private IEnumerator RemoveEdgeRing()
     {
         int soundEveryXObjects = Mathf.Clamp((edgeBalloons.Count - poppedEdgeBalloons.Count) / maxConcurrentObjectSounds, 1, int.MaxValue);
-        for (int popCounter = -1, i = 0; i < edgeBalloons.Count; popCounter++, i++)
+        List<GameObject> removedBalloons = new List<GameObject>(edgeBalloons);
+        for (int popCounter = -1, i = 0; i < removedBalloons.Count; i++)
         {
-            EdgeBalloonLogic balloon = edgeBalloons[i].GetComponent<EdgeBalloonLogic>();
+            EdgeBalloonLogic balloon = removedBalloons[i].GetComponent<EdgeBalloonLogic>();
+            edgeBalloons.Remove(removedBalloons[i]);
             if (balloon.model.activeSelf)
             {
                 popCounter++;
@@ -906,7 +910,6 @@ public class GameProgression : MonoBehaviour
                 yield return new WaitForSeconds(objectSpawnDestroyInterval);
             }
         }
-        edgeBalloons.Clear();
     }
 
     #endregion

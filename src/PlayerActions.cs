@@ -371,13 +371,18 @@ public class PlayerActions : MonoBehaviour
             {
                 GroundMeshLogic.CellInformation leastCrowdedTileOption = leastCrowdedCellList[Random.Range(0, leastCrowdedCellList.Count)];
                 // Cells holding an object are discarded and another random one drawn; if every
-                // cell in the list is occupied the list empties and this loop never ends.
+                // cell in the list is occupied the player respawns at its spawn point below.
                 while (leastCrowdedTileOption.containedObject != null)
                 {
                     leastCrowdedCellList.Remove(leastCrowdedTileOption);
                     if (leastCrowdedCellList.Count > 0)
                     {
                         leastCrowdedTileOption = leastCrowdedCellList[Random.Range(0, leastCrowdedCellList.Count)];
+                    }
+                    else
+                    {
+                        leastCrowdedTileOption = null;
+                        break;
                     }
                 }
                 bestCellOption = leastCrowdedTileOption;
@@ -420,8 +425,10 @@ public class PlayerActions : MonoBehaviour
             if (other != null && other != mainCollider)
             {
                 // IgnoreCollision is pairwise, so both ignoring and restoring go through every
-                // registered collider.
-                Physics.IgnoreCollision(mainCollider, other, !doEnable);
+                // registered collider; a dead or invulnerable other player keeps ignoring until it
+                // turns Normal itself.
+                PlayerState otherState = other.GetComponent<PlayerActions>().currentState;
+                Physics.IgnoreCollision(mainCollider, other, !doEnable || otherState == PlayerState.Dead || otherState == PlayerState.Invulnerable);
             }
         }
     }

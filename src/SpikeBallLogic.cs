@@ -102,7 +102,7 @@ public class SpikeBallLogic : MonoBehaviour
     {
         // Stopping first keeps the countdown from destroying the ball a second time; a ball that
         // has not landed has no countdown yet.
-        StopCoroutine(removeCountdownCoroutine);
+        if (removeCountdownCoroutine != null) { StopCoroutine(removeCountdownCoroutine); }
         model.SetActive(false);
         GetComponent<Collider>().enabled = false;
         destroyParticles.Play();

@@ -193,10 +193,11 @@ namespace UnityEngine
         /// <summary>Runs the routine at once up to its first yield.</summary>
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
 
-        /// <summary>Stops the routine for good; null is ignored.</summary>
+        /// <summary>Stops the routine for good; null throws, as the scripts' null checks before it expect.</summary>
         public void StopCoroutine(Coroutine routine)
         {
-            if (routine != null) { routine.done = true; }
+            if (routine == null) { throw new NullReferenceException("routine is null"); }
+            routine.done = true;
         }
     }
 

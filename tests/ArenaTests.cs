@@ -41,6 +41,27 @@ public class ArenaTests
         Assert.DoesNotContain(ball.transform, scene.progression.spikeBalls);
         Assert.All(ball.occupiedCells, cell => Assert.True(cell.navState == CellState.Free && cell.containedObject == null));
         Assert.All(ball.additionalOccupiedCells, cell => Assert.Equal(CellState.Free, cell.navState));
+
+        var cells = scene.ground.groundMeshCells.SelectMany(column => column).Where(cell => cell != null).ToList();
+        System.Func<GroundMeshLogic.CellInformation, bool> inBlock = cell => cell.arrayPosition.x / 4 == 4 && cell.arrayPosition.y / 4 == 4;
+        foreach (var cell in cells) { cell.containedObject = inBlock(cell) ? null : scene.bumpers[0]; }
+        SpikeBallLogic first = SpawnSpikeBall(scene);
+        Assert.All(first.occupiedCells, cell => Assert.True(inBlock(cell)));
+
+        foreach (var cell in cells) { if (cell.containedObject == scene.bumpers[0]) { cell.containedObject = null; } }
+        SpikeBallLogic second = SpawnSpikeBall(scene);
+        second.transform.position = first.transform.position;
+        EngineLoop.Step();
+        Assert.DoesNotContain(scene.progression.spikeBalls, spikeBall => spikeBall == first.transform || spikeBall == second.transform);
+        Assert.All(first.occupiedCells.Concat(second.occupiedCells), cell => Assert.True(cell.navState == CellState.Free && cell.containedObject == null));
+    }
+
+    private static SpikeBallLogic SpawnSpikeBall(ArenaScene scene)
+    {
+        var spawn = typeof(GameProgression).GetMethod("SpawnSpikeBall", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        int count = scene.progression.spikeBalls.Count;
+        for (int i = 0; i < 5000 && scene.progression.spikeBalls.Count == count; i++) { spawn.Invoke(scene.progression, null); }
+        return scene.progression.spikeBalls.Last().GetComponent<SpikeBallLogic>();
     }
 
     [Fact]

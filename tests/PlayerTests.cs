@@ -97,6 +97,10 @@ public class PlayerTests
         Play.Place(attacker, victim.transform.position.x - 0.5f, victim.transform.position.z);
         EngineLoop.Step();
         Assert.True(victim.mainRigidbody.velocity.magnitude < 0.1f);
+        scene.Charge(0, true);
+        scene.Charge(0, false);
+        EngineLoop.Step();
+        Assert.True(victim.mainRigidbody.velocity.magnitude < 0.1f);
         EngineLoop.Run(2f);
         Assert.Equal(State.Normal, victim.currentState);
 
@@ -104,6 +108,10 @@ public class PlayerTests
         EngineLoop.Step();
         Assert.Equal(0, attacker.score);
         Assert.True(Play.Get<AudioSource>(attacker, "pointsDownAudioSource").isPlaying);
+
+        foreach (var column in scene.ground.groundMeshCells) { foreach (var cell in column) { if (cell != null) { cell.containedObject = scene.bumpers[0]; } } }
+        Assert.True(System.Threading.Tasks.Task.Run(() => EngineLoop.Run(1f)).Wait(10000));
+        Assert.Equal(new Vector3(-3.75f, 0f, -3.75f), attacker.transform.position);
     }
 
     [Fact]

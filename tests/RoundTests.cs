@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -118,5 +119,21 @@ public class RoundTests
         Assert.Empty(scene.progression.edgeBalloons);
         Assert.Empty(scene.progression.items);
         Assert.Empty(scene.progression.spikeBalls);
+    }
+
+    [Fact]
+    public void ARoundStartedWhileTheOldRingIsStillBeingRemovedGetsOnlyAFreshRing()
+    {
+        ArenaScene scene = Play.Round(Play.Medium);
+        Play.RunUntil(() => scene.progression.currentState == GameProgression.GameState.Lobby, 100f);
+        List<GameObject> oldRing = scene.progression.edgeBalloons.ToList();
+        scene.Charge(0, true);
+        Play.RunUntil(() => scene.progression.currentState == GameProgression.GameState.Active, 5f);
+        scene.Charge(0, false);
+        Assert.Contains(oldRing, balloon => balloon != null);
+        EngineLoop.Run(6f);
+        Assert.All(oldRing, balloon => Assert.True(balloon == null));
+        Assert.Equal(50, scene.progression.edgeBalloons.Count(balloon => balloon != null && !oldRing.Contains(balloon)));
+        Assert.Equal(50, scene.progression.edgeBalloons.Count);
     }
 }
