@@ -72,7 +72,7 @@ public class PlayerTests
     }
 
     [Fact]
-    public void APoweredPlayerBouncesAnotherWhoseFallScoresForItAndAFallWithNoBounceCostsAPoint()
+    public async System.Threading.Tasks.Task APoweredPlayerBouncesAnotherWhoseFallScoresForItAndAFallWithNoBounceCostsAPoint()
     {
         ArenaScene scene = Play.FourPlaying();
         PlayerActions attacker = scene.Player(0), victim = scene.Player(1);
@@ -110,7 +110,7 @@ public class PlayerTests
         Assert.True(Play.Get<AudioSource>(attacker, "pointsDownAudioSource").isPlaying);
 
         foreach (var column in scene.ground.groundMeshCells) { foreach (var cell in column) { if (cell != null) { cell.containedObject = scene.bumpers[0]; } } }
-        Assert.True(System.Threading.Tasks.Task.Run(() => EngineLoop.Run(1f)).Wait(10000));
+        await System.Threading.Tasks.Task.Run(() => EngineLoop.Run(1f)).WaitAsync(System.TimeSpan.FromSeconds(10));
         Assert.Equal(new Vector3(-3.75f, 0f, -3.75f), attacker.transform.position);
     }
 
