@@ -289,13 +289,16 @@ public class BotAI : MonoBehaviour
                         //Add this node to the open list to be checked later
                         openNodes.Add(nodeInfo);
                     }
-                    else if (newMovementCost < openNodes[openNodes.IndexOf(nodeInfo)].movementScore)
+                    else
                     {
-                        // The node stored in the open list takes the cheaper route, not this new
-                        // copy of its cell.
+                        // The node stored in the open list takes a cheaper route, not this new copy
+                        // of its cell.
                         NodeInfo openNode = openNodes[openNodes.IndexOf(nodeInfo)];
-                        openNode.movementScore = newMovementCost;
-                        openNode.parentNode = currentNode;
+                        if (newMovementCost < openNode.movementScore)
+                        {
+                            openNode.movementScore = newMovementCost;
+                            openNode.parentNode = currentNode;
+                        }
                     }
                 }
             }
