@@ -457,7 +457,7 @@ public class GameProgression : MonoBehaviour
             int remainingEdgeBalloons = edgeBalloons.Count - poppedEdgeBalloons.Count;
             if (remainingEdgeBalloons < reinflateEdgeBaloonFraction * edgeBalloons.Count)
             {
-                if (UnityEngine.Random.Range(0f, 1f) < maxEdgeBaloonReinflateChance * (1 - ((float)remainingEdgeBalloons / (reinflateEdgeBaloonFraction * edgeBalloons.Count))))
+                if (UnityEngine.Random.Range(0f, 1f) < maxEdgeBaloonReinflateChance * (1 - (remainingEdgeBalloons / (reinflateEdgeBaloonFraction * edgeBalloons.Count))))
                 {
                     // Reinflate the balloon that is most far away of all alive players because of difficulty based on senseless spawn margins (max difficulty) :D
                     int targetBalloonIndex = -1;
@@ -778,7 +778,7 @@ public class GameProgression : MonoBehaviour
                     }
 
                     xPosition = cell.arrayPosition.x;
-                    zPosition = cell.arrayPosition.y - 1; ;
+                    zPosition = cell.arrayPosition.y - 1;
                     if (zPosition >= 0)
                     {
                         GroundMeshLogic.CellInformation neighbour = GroundMeshLogic.instance.groundMeshCells[xPosition][zPosition];
@@ -789,7 +789,7 @@ public class GameProgression : MonoBehaviour
                         }
                     }
 
-                    zPosition = cell.arrayPosition.y + 1; ;
+                    zPosition = cell.arrayPosition.y + 1;
                     if (zPosition < GroundMeshLogic.instance.groundMeshCells[xPosition].Length)
                     {
                         GroundMeshLogic.CellInformation neighbour = GroundMeshLogic.instance.groundMeshCells[xPosition][zPosition];
@@ -843,7 +843,7 @@ public class GameProgression : MonoBehaviour
         float balloonHeight = instantiatedEdgeBalloonObject.GetComponent<Collider>().bounds.size.y;
         float balloonCircle = 2 * Mathf.PI * balloonRingRadius;
         int balloonAmount = Mathf.FloorToInt(balloonCircle / (balloonExtent * 2 + minEdgeBalloonDistance));
-        float balloonDistanceOnCircle = 2 * Mathf.PI / (float)balloonAmount;
+        float balloonDistanceOnCircle = 2 * Mathf.PI / balloonAmount;
         for (int i = 0; i < balloonAmount; i++)
         {
             if(instantiatedEdgeBalloonObject == null)

@@ -707,7 +707,7 @@ public class PlayerActions : MonoBehaviour
 
                     if (bestBounceInformation != null)
                     {
-                        bestBounceInformation.attacker.ChangeScore(1); ;
+                        bestBounceInformation.attacker.ChangeScore(1);
                     }
                 }
             }
