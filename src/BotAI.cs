@@ -415,8 +415,7 @@ public class BotAI : MonoBehaviour
 
                 //Draw to player position
                 currentCellCentre = new Vector3(playerActions.mainRigidbody.position.x, GroundMeshLogic.instance.groundOriginMarker.position.y + drawPathAboveGroundDistance, playerActions.mainRigidbody.position.z);
-                tempColor = prePathColour;
-                Debug.DrawLine(lastCellCentre, currentCellCentre, tempColor, refreshTime);
+                Debug.DrawLine(lastCellCentre, currentCellCentre, prePathColour, refreshTime);
             }
 
             yield return new WaitForSeconds(refreshTime);

@@ -835,10 +835,9 @@ public class GameProgression : MonoBehaviour
     /// </summary>
     private IEnumerator CreateEdgeRing()
     {
-        GameObject edgeBalloonObject = edgeBalloonPrefab;
         // The first instance is made early to read the collider size, and it becomes balloon 0 in
         // the loop.
-        GameObject instantiatedEdgeBalloonObject = Instantiate(edgeBalloonObject, Vector3.zero, Quaternion.identity, transform);
+        GameObject instantiatedEdgeBalloonObject = Instantiate(edgeBalloonPrefab, Vector3.zero, Quaternion.identity, transform);
         float balloonExtent = instantiatedEdgeBalloonObject.GetComponent<Collider>().bounds.extents.x;
         float balloonHeight = instantiatedEdgeBalloonObject.GetComponent<Collider>().bounds.size.y;
         float balloonCircle = 2 * Mathf.PI * balloonRingRadius;
@@ -848,7 +847,7 @@ public class GameProgression : MonoBehaviour
         {
             if(instantiatedEdgeBalloonObject == null)
             {
-                instantiatedEdgeBalloonObject = Instantiate(edgeBalloonObject, Vector3.zero, Quaternion.identity, transform);
+                instantiatedEdgeBalloonObject = Instantiate(edgeBalloonPrefab, Vector3.zero, Quaternion.identity, transform);
             }
             instantiatedEdgeBalloonObject.transform.parent = edgeBalloonsTransform;
             float angle = i * balloonDistanceOnCircle;

@@ -130,10 +130,9 @@ public class PlayerActions : MonoBehaviour
         if (currentState != PlayerState.Dead)
         {
             //Apply movement
-            Vector3 movementForce = Vector3.zero;
             // Time.deltaTime inside FixedUpdate returns the fixed step, so this is a per-step
             // velocity change, not a per-frame one.
-            movementForce = new Vector3(moveDirection.x, 0f, moveDirection.y) * movementSpeed * Time.deltaTime;
+            Vector3 movementForce = new Vector3(moveDirection.x, 0f, moveDirection.y) * movementSpeed * Time.deltaTime;
 
             //Apply player model rotation
             if (moveDirection != Vector2.zero && currentState != PlayerState.ChargeExecution)
